@@ -1,0 +1,32 @@
+using GalaSoft.MvvmLight;
+using NAudio.CoreAudioApi;
+
+namespace VoiceChanger.ViewModel
+{
+    public class AudioDeviceViewModel : ViewModelBase
+    {
+        private string description;
+        /// <summary>
+        /// Position among matched capture devices, used as the waveIn DeviceNumber when recording
+        /// starts.
+        /// </summary>
+        public int Index { get; set; }
+        public string Description
+        {
+            get => description;
+            set
+            {
+                description = value;
+                RaisePropertyChanged(() => Description);
+            }
+        }
+        /// <summary>
+        /// Null for the placeholder entry shown when no capture device is found.
+        /// </summary>
+        public MMDevice ThisDevice { get; set; }
+
+        public AudioDeviceViewModel()
+        {
+        }
+    }
+}
