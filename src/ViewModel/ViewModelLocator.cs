@@ -18,6 +18,7 @@ namespace VoiceChanger.ViewModel
 
             // SimpleIoc hands out one shared instance per registered type, so every binding and
             // App.Locator.Voice see the same view model.
+            SimpleIoc.Default.Register(() => this);
             SimpleIoc.Default.Register<MainViewModel>();
             SimpleIoc.Default.Register<VoiceViewModel>();
         }

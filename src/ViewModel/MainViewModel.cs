@@ -1,0 +1,8 @@
+using GalaSoft.MvvmLight;
+
+namespace VoiceChanger.ViewModel
+{
+    public class MainViewModel : ViewModelBase
+    {
+    }
+}
