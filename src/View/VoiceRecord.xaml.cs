@@ -17,7 +17,8 @@ namespace VoiceChanger.View
         }
 
         /// <summary>
-        /// The recorded file's name in the save folder, set when the recording is confirmed.
+        /// The recorded file's name in the save folder, set when the recording is confirmed; null
+        /// when nothing was recorded.
         /// </summary>
         public string FileName { get; private set; }
 
@@ -31,7 +32,8 @@ namespace VoiceChanger.View
         {
             viewModel.ConfirmCommand.Execute(null);
             FileName = viewModel.captureDeviceFileName;
-            DialogResult = true;
+            // With nothing recorded there is no file to play or save.
+            DialogResult = FileName != null;
         }
     }
 }

@@ -7,8 +7,8 @@ namespace VoiceChanger.ViewModel
     {
         private string description;
         /// <summary>
-        /// Position among matched capture devices, used as the waveIn DeviceNumber when recording
-        /// starts.
+        /// Number of the waveIn device that the capture device matched, used as DeviceNumber when
+        /// recording starts.
         /// </summary>
         public int Index { get; set; }
         public string Description

@@ -24,6 +24,7 @@ namespace VoiceChanger.ViewModel
         private WaveFileWriter captureWriter;
         private WaveFileWriter speakerWriter;
         private RecorderState recorderState = RecorderState.NotRecording;
+        private bool restartRecord;
 
         public string captureDeviceFileName;
 
@@ -87,12 +88,10 @@ namespace VoiceChanger.ViewModel
 
         /// <summary>
         /// A capture endpoint is kept when its friendly name starts with the product name of a
-        /// waveIn device. Index counts matches, not waveIn slots, and is later used as
-        /// DeviceNumber.
+        /// waveIn device. Index is that waveIn device's number, later used as DeviceNumber.
         /// </summary>
         public void DeviceChangeAction()
         {
-            var index = 0;
             List<AudioDeviceViewModel> AudioDevices = new List<AudioDeviceViewModel>();
             // DeviceState.All also lists disabled and unplugged endpoints, which can still match a
             // waveIn product name.
@@ -111,7 +110,7 @@ namespace VoiceChanger.ViewModel
                             {
                                 ThisDevice = device,
                                 Description = device.FriendlyName,
-                                Index = index++
+                                Index = n
                             };
                             AudioDevices.Add(audioDeviceViewModel);
                         }
@@ -200,8 +199,10 @@ namespace VoiceChanger.ViewModel
             }
             catch (Exception ex)
             {
+                captureWriter?.Dispose();
                 captureWriter = null;
                 Stop();
+                throw;
             }
         }
 
@@ -213,6 +214,7 @@ namespace VoiceChanger.ViewModel
         {
             try
             {
+                recorderState = RecorderState.NotRecording;
                 captureDevice?.StopRecording();
                 cancellationToken?.Cancel();
             }
@@ -247,7 +249,8 @@ namespace VoiceChanger.ViewModel
                 };
                 // The input format is copied from the default loopback capture, so the waveIn
                 // device records in the output device's format.
-                captureDevice.WaveFormat = new WasapiLoopbackCapture().WaveFormat;
+                using (var loopbackCapture = new WasapiLoopbackCapture())
+                    captureDevice.WaveFormat = loopbackCapture.WaveFormat;
                 captureDevice.DataAvailable += OnDataAvailable;
                 captureDevice.RecordingStopped += OnRecordingStopped;
             }
@@ -267,6 +270,11 @@ namespace VoiceChanger.ViewModel
             captureWriter = null;
             captureDevice?.Dispose();
             captureDevice = null;
+            if (restartRecord)
+            {
+                restartRecord = false;
+                StartRecordCommand.Execute(null);
+            }
         }
 
         private void OnDataAvailable(object sender, WaveInEventArgs e)
@@ -280,9 +288,8 @@ namespace VoiceChanger.ViewModel
                     captureWriter.Write(e.Buffer, 0, e.BytesRecorded);
                     var buffer = e.Buffer;
                     long lSum = 0;
-                    // Loops over the whole buffer, not just BytesRecorded, and squares raw bytes
-                    // rather than decoded samples.
-                    for (int i = 0; i < buffer.Length; i++)
+                    // Squares raw bytes rather than decoded samples.
+                    for (int i = 0; i < e.BytesRecorded; i++)
                         lSum += buffer[i] * buffer[i];
 
                     // Mean square per byte in dB; for example, an average of 20,000 gives about
@@ -301,6 +308,7 @@ namespace VoiceChanger.ViewModel
             }
             catch (Exception ex)
             {
+                Stop();
             }
         }
 
@@ -308,12 +316,12 @@ namespace VoiceChanger.ViewModel
         {
             try
             {
-                stopwatch = new System.Diagnostics.Stopwatch();
-                stopwatch.Start();
-                cancellationToken = new CancellationTokenSource();
+                var watch = stopwatch = new System.Diagnostics.Stopwatch();
+                watch.Start();
+                var token = cancellationToken = new CancellationTokenSource();
                 // Recording time is capped at 60 seconds of stopwatch time; checks run every 500
                 // ms, so the stop may come up to half a second late.
-                while (!cancellationToken.IsCancellationRequested && stopwatch.ElapsedMilliseconds < 60000)
+                while (!token.IsCancellationRequested && watch.ElapsedMilliseconds < 60000)
                 {
                     // PauseRecord is true while recording. When it is false the stopwatch stops,
                     // so paused time is not counted.
@@ -322,16 +330,19 @@ namespace VoiceChanger.ViewModel
                         // RecordTime is bound to the UI, so it is set through the dispatcher.
                         Application.Current.Dispatcher.Invoke(new Action(() =>
                         {
-                            RecordTime = stopwatch.Elapsed;
+                            RecordTime = watch.Elapsed;
                         }));
                     }
                     else
                     {
-                        stopwatch.Stop();
+                        watch.Stop();
                     }
                     Thread.Sleep(500);
                 }
-                stopwatch.Stop();
+                watch.Stop();
+                // At the cap the recording itself is stopped, which finishes the file.
+                if (!token.IsCancellationRequested)
+                    Stop();
             }
             catch (Exception ex)
             {
@@ -359,13 +370,12 @@ namespace VoiceChanger.ViewModel
             {
                 return new RelayCommand(() =>
                 {
-                    // Cancels the current loop and starts a new one, which makes a new stopwatch,
-                    // so the timer restarts from zero.
+                    // Stops the current recording and starts a new one, with a new file and a new
+                    // stopwatch from zero; a running device is first let finish its file.
+                    restartRecord = captureDevice != null;
                     Stop();
-                    Task.Run(() =>
-                    {
-                        StartAction();
-                    });
+                    if (!restartRecord)
+                        StartRecordCommand.Execute(null);
                 });
             }
         }

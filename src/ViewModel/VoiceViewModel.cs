@@ -504,38 +504,55 @@ namespace VoiceChanger.ViewModel
             audioPlaybackGraph?.Stop();
             Task.Run(async () =>
             {
-                // AudioFileReader yields float samples, so WriteSamples keeps the source rate and
-                // channel count.
-                var afr = new AudioFileReader(filePath);
-                // The output name uses second precision, so a second export within the same second
-                // targets the same file.
-                var outPath = Path.Combine(SaveFolder, $"{DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss")}.wav");
-
-                var outFile = new WaveFileWriter(outPath, afr.WaveFormat);
-
-                float[] buffer = new float[1024];
-                int bytesRead = 0;
-                // Read returns the number of floats read, not bytes. Only that many are written,
-                // though Process runs over the whole 1024-float buffer.
-                while ((bytesRead = afr.Read(buffer, 0, buffer.Length)) > 0)
+                AudioFileReader afr = null;
+                WaveFileWriter outFile = null;
+                try
                 {
-                    Process(buffer, 0, buffer.Length);
-                    //write stream
-                    outFile.WriteSamples(buffer, 0, bytesRead);
+                    // AudioFileReader yields float samples, so WriteSamples keeps the source rate
+                    // and channel count.
+                    afr = new AudioFileReader(filePath);
+                    // The output name uses second precision, so a second export within the same
+                    // second targets the same file.
+                    var outPath = Path.Combine(SaveFolder, $"{DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss")}.wav");
+
+                    outFile = new WaveFileWriter(outPath, afr.WaveFormat);
+
+                    float[] buffer = new float[1024];
+                    int bytesRead = 0;
+                    // Read returns the number of floats read, not bytes. Only that many are
+                    // written, though Process runs over the whole 1024-float buffer.
+                    while ((bytesRead = afr.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        Process(buffer, 0, buffer.Length);
+                        //write stream
+                        outFile.WriteSamples(buffer, 0, bytesRead);
+                    }
+
+                    outFile.Close();
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        IsChangerWaiting = false;
+                        IsChangerSuccess = true;
+                    });
+                    Common.Core.OpenFileHelper.OpenFileLocation(outPath);
+                    await Task.Delay(2000);
                 }
-
-                outFile.Close();
-                Application.Current.Dispatcher.Invoke(() =>
+                catch (Exception ex)
                 {
-                    IsChangerWaiting = false;
-                    IsChangerSuccess = true;
-                });
-                Common.Core.OpenFileHelper.OpenFileLocation(outPath);
-                await Task.Delay(2000);
-                Application.Current.Dispatcher.Invoke(() =>
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        MessageBox.Show(ex.Message + "\r\n" + ex.StackTrace);
+                    });
+                }
+                finally
                 {
-                    waiting.Close();
-                });
+                    outFile?.Dispose();
+                    afr?.Dispose();
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        waiting.Close();
+                    });
+                }
             });
             // Blocks the UI until the worker closes the dialog about 2 seconds after the export
             // finishes.
