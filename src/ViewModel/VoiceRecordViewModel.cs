@@ -92,7 +92,7 @@ namespace VoiceChanger.ViewModel
         /// </summary>
         public void DeviceChangeAction()
         {
-            List<AudioDeviceViewModel> AudioDevices = new List<AudioDeviceViewModel>();
+            List<AudioDeviceViewModel> audioDevices = new List<AudioDeviceViewModel>();
             // DeviceState.All also lists disabled and unplugged endpoints, which can still match a
             // waveIn product name.
             foreach (MMDevice device in new MMDeviceEnumerator().EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.All))
@@ -112,7 +112,7 @@ namespace VoiceChanger.ViewModel
                                 Description = device.FriendlyName,
                                 Index = n
                             };
-                            AudioDevices.Add(audioDeviceViewModel);
+                            audioDevices.Add(audioDeviceViewModel);
                         }
                     }
                 }
@@ -126,7 +126,7 @@ namespace VoiceChanger.ViewModel
             {
                 // With no match a placeholder entry is shown and recording is disabled; the
                 // placeholder has no device and keeps the default Index of 0.
-                if (AudioDevices.Count == 0)
+                if (audioDevices.Count == 0)
                 {
                     AudioDeviceViewModel audio = new AudioDeviceViewModel
                     {
@@ -134,14 +134,14 @@ namespace VoiceChanger.ViewModel
                     };
                     AudioIsEnable = false;
                     SelectedAudioDevice = audio;
-                    AudioDevices.Add(audio);
+                    audioDevices.Add(audio);
                 }
                 else
                 {
                     AudioIsEnable = true;
-                    SelectedAudioDevice = AudioDevices[0];
+                    SelectedAudioDevice = audioDevices[0];
                 }
-                AudioDeviceViewModels = new ObservableCollection<AudioDeviceViewModel>(AudioDevices);
+                AudioDeviceViewModels = new ObservableCollection<AudioDeviceViewModel>(audioDevices);
             }));
         }
 

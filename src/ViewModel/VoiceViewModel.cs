@@ -19,7 +19,7 @@ namespace VoiceChanger.ViewModel
     public class VoiceViewModel : ViewModelBase
     {
         private bool isVoiceDefault = true;
-        private bool isRecoreding;
+        private bool isRecording;
         private bool isAudioReader;
         private string saveFolder;
         private string saveFileName;
@@ -63,10 +63,10 @@ namespace VoiceChanger.ViewModel
             set => Set(ref isVoiceDefault, value);
         }
 
-        public bool IsRecoreding
+        public bool IsRecording
         {
-            get => isRecoreding;
-            set => Set(ref isRecoreding, value);
+            get => isRecording;
+            set => Set(ref isRecording, value);
         }
 
         public bool IsAudioReader
@@ -261,7 +261,7 @@ namespace VoiceChanger.ViewModel
         private void Return()
         {
             IsVoiceDefault = true;
-            IsRecoreding = false;
+            IsRecording = false;
             IsAudioReader = false;
             Messenger.Default.Send<object>(null, "CancelReturn");
         }
@@ -269,14 +269,14 @@ namespace VoiceChanger.ViewModel
         private void AudioReader()
         {
             IsVoiceDefault = false;
-            IsRecoreding = false;
+            IsRecording = false;
             IsAudioReader = true;
         }
 
         private void AudioRecord()
         {
             IsVoiceDefault = false;
-            IsRecoreding = true;
+            IsRecording = true;
             IsAudioReader = false;
         }
 
@@ -449,7 +449,7 @@ namespace VoiceChanger.ViewModel
                 return new RelayCommand(() =>
                 {
                     string file = string.Empty;
-                    if (IsRecoreding)
+                    if (IsRecording)
                     {
                         file = Path.Combine(SaveFolder, SaveFileName);
                     }
@@ -504,28 +504,28 @@ namespace VoiceChanger.ViewModel
             audioPlaybackGraph?.Stop();
             Task.Run(async () =>
             {
-                AudioFileReader afr = null;
+                AudioFileReader audioFileReader = null;
                 WaveFileWriter outFile = null;
                 try
                 {
                     // AudioFileReader yields float samples, so WriteSamples keeps the source rate
                     // and channel count.
-                    afr = new AudioFileReader(filePath);
+                    audioFileReader = new AudioFileReader(filePath);
                     // The output name uses second precision, so a second export within the same
                     // second targets the same file.
                     var outPath = Path.Combine(SaveFolder, $"{DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss")}.wav");
 
-                    outFile = new WaveFileWriter(outPath, afr.WaveFormat);
+                    outFile = new WaveFileWriter(outPath, audioFileReader.WaveFormat);
 
                     float[] buffer = new float[1024];
-                    int bytesRead = 0;
+                    int samplesRead = 0;
                     // Read returns the number of floats read, not bytes. Only that many are
                     // written, though Process runs over the whole 1024-float buffer.
-                    while ((bytesRead = afr.Read(buffer, 0, buffer.Length)) > 0)
+                    while ((samplesRead = audioFileReader.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         Process(buffer, 0, buffer.Length);
                         //write stream
-                        outFile.WriteSamples(buffer, 0, bytesRead);
+                        outFile.WriteSamples(buffer, 0, samplesRead);
                     }
 
                     outFile.Close();
@@ -547,7 +547,7 @@ namespace VoiceChanger.ViewModel
                 finally
                 {
                     outFile?.Dispose();
-                    afr?.Dispose();
+                    audioFileReader?.Dispose();
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         waiting.Close();
