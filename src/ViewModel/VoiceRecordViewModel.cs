@@ -179,7 +179,7 @@ namespace VoiceChanger.ViewModel
                         Task.Run(() =>
                         {
                             StartAction();
-                        }); ;
+                        });
                     }
                     catch (Exception ex)
                     {
@@ -286,11 +286,10 @@ namespace VoiceChanger.ViewModel
                 if (recorderState == RecorderState.Recording)
                 {
                     captureWriter.Write(e.Buffer, 0, e.BytesRecorded);
-                    var buffer = e.Buffer;
                     long lSum = 0;
                     // Squares raw bytes rather than decoded samples.
                     for (int i = 0; i < e.BytesRecorded; i++)
-                        lSum += buffer[i] * buffer[i];
+                        lSum += e.Buffer[i] * e.Buffer[i];
 
                     // Mean square per byte in dB; for example, an average of 20,000 gives about
                     // 43.0 dB, the level at which the voice indicator turns on.

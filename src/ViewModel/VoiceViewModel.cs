@@ -468,8 +468,7 @@ namespace VoiceChanger.ViewModel
             {
                 return new RelayCommand(() =>
                 {
-                    string fileName = Path.Combine(SaveFolder, SaveFileName);
-                    Changer(fileName);
+                    Changer(Path.Combine(SaveFolder, SaveFileName));
                 });
             }
         }
@@ -565,8 +564,7 @@ namespace VoiceChanger.ViewModel
             {
                 return new RelayCommand(() =>
                 {
-                    string file = AudioInfo.FilePath;
-                    Changer(file);
+                    Changer(AudioInfo.FilePath);
                 });
             }
         }
@@ -577,13 +575,12 @@ namespace VoiceChanger.ViewModel
         /// </summary>
         private void Process(float[] buffer, int offset, int count)
         {
-            int sampleCount = count;
             // Block is called once per buffer, with the float count, before per-sample processing.
             foreach (Effect effect in effects.Where(e => e.Enabled))
             {
-                effect.Block(sampleCount);
+                effect.Block(count);
             }
-            for (int n = 0; n < sampleCount; n++)
+            for (int n = 0; n < count; n++)
             {
                 float sampleL = buffer[offset];
                 // In mono, the right input copies the left and only the left output is written
